@@ -100,7 +100,7 @@ namespace Cnc11
                 int readTimeoutMilliseconds = 1000;
                 // The read timeout is in milliseconds. The filter set below limits capture to UDP
                 // traffic from the controller's address.
-                selectedDevice.Open(DeviceMode.Promiscuous, readTimeoutMilliseconds);
+                selectedDevice.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
 
                 string filter = "udp and src net 10.168.41.2";
                 selectedDevice.Filter = filter;
@@ -144,7 +144,7 @@ namespace Cnc11
         {
             int readTimeoutMilliseconds = 1000;
             // Requires getInterface to have found a device first, otherwise device is null.
-            device.Open(DeviceMode.Normal, readTimeoutMilliseconds);
+            device.Open(DeviceModes.None, readTimeoutMilliseconds);
 
             string filter = "src host 10.168.41.2 and udp";
             device.Filter = filter;
@@ -211,10 +211,11 @@ namespace Cnc11
         }
 
 
-        private static void device_PcapOnPacketArrival(object sender, CaptureEventArgs e)
+        private static void device_PcapOnPacketArrival(object sender, PacketCapture e)
         {
-            var packet = Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
-            var udppacket = UdpPacket.GetEncapsulated(packet);
+            var rawPacket = e.GetPacket();
+            var packet = Packet.ParsePacket(rawPacket.LinkLayerType, rawPacket.Data);
+            var udppacket = packet.Extract<UdpPacket>();
 
             if (udppacket == null || udppacket.Bytes == null || udppacket.Bytes.Length < 13)
             {
