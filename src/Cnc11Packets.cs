@@ -18,6 +18,9 @@ namespace Cnc11
         /// Set only by getInterface. Initialize uses its own local flag.
         /// </summary>
         public static bool mpu11NicFound = false;
+        // The computer's card and the Mpu11 addresses; a caller may point them at another network.
+        public static string nicAddress = "10.168.41.1";
+        public static string mpu11Address = "10.168.41.2";
         private static int mpu11DeviceNumber;
         private static string currentDeviceInfo;
         private static ICaptureDevice device;
@@ -68,7 +71,7 @@ namespace Cnc11
                     {
                         // The loop does not break, so if several devices match, the last one is
                         // used.
-                        if (devices[i].ToString().Contains("10.168.41.1"))
+                        if (devices[i].ToString().Contains(nicAddress))
                         {
                             devNum = i;
                             mpu11found = true;
@@ -99,10 +102,11 @@ namespace Cnc11
 
                 int readTimeoutMilliseconds = 1000;
                 // The read timeout is in milliseconds. The filter set below limits capture to UDP
-                // traffic from the controller's address.
-                selectedDevice.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
+                // traffic from the controller's address. MaxResponsiveness hands each packet on as it
+                // arrives, not after the timeout, so a status packet confirms a set request in time.
+                selectedDevice.Open(DeviceModes.Promiscuous | DeviceModes.MaxResponsiveness, readTimeoutMilliseconds);
 
-                string filter = "udp and src net 10.168.41.2";
+                string filter = "udp and src net " + mpu11Address;
                 selectedDevice.Filter = filter;
                 selectedDevice.StartCapture();
 
@@ -129,7 +133,7 @@ namespace Cnc11
                 {
                     currentDeviceInfo = devices[i].ToString();
 
-                    if (currentDeviceInfo.Contains("10.168.41.1"))
+                    if (currentDeviceInfo.Contains(nicAddress))
                     {
                         mpu11DeviceNumber = i;
                         mpu11NicFound = true;
@@ -144,9 +148,10 @@ namespace Cnc11
         {
             int readTimeoutMilliseconds = 1000;
             // Requires getInterface to have found a device first, otherwise device is null.
-            device.Open(DeviceModes.None, readTimeoutMilliseconds);
+            device.OnPacketArrival += new PacketArrivalEventHandler(device_PcapOnPacketArrival);
+            device.Open(DeviceModes.MaxResponsiveness, readTimeoutMilliseconds);
 
-            string filter = "src host 10.168.41.2 and udp";
+            string filter = "src host " + mpu11Address + " and udp";
             device.Filter = filter;
             device.StartCapture();
         }
