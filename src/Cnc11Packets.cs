@@ -520,7 +520,7 @@ namespace Cnc11
         /// </summary>
         public static long getAbsPos(int axisNumber)
         {
-            if ((axisNumber > 0) && (axisNumber <= 7))
+            if ((axisNumber > 0) && (axisNumber <= 8))
             {
                 return absPosition[axisNumber - 1];
             }
@@ -540,7 +540,14 @@ namespace Cnc11
 
             for (int i = 0; i <= 43; i++)
             {
-                wordValues[i] = BitConverter.ToInt32(newPacket.Bytes, 14 + j);
+                int wordValue = BitConverter.ToInt32(newPacket.Bytes, 14 + j);
+
+                if ((wordchanged == false) && (wordValues[i] != wordValue))
+                {
+                    wordchanged = true;
+                }
+
+                wordValues[i] = wordValue;
                 j = j + 4;
             }
         }
@@ -567,7 +574,14 @@ namespace Cnc11
 
             for (int i = 0; i <= 21; i++)
             {
-                dwordValues[i] = BitConverter.ToInt64(newPacket.Bytes, 14 + j);
+                long dwordValue = BitConverter.ToInt64(newPacket.Bytes, 14 + j);
+
+                if ((dwordchanged == false) && (dwordValues[i] != dwordValue))
+                {
+                    dwordchanged = true;
+                }
+
+                dwordValues[i] = dwordValue;
                 j = j + 8;
             }
         }
@@ -595,7 +609,14 @@ namespace Cnc11
             for (int i = 0; i <= 43; i++)
             {
                 // Each float is read from 4 bytes in host byte order.
-                fwordValues[i] = BitConverter.ToSingle(newPacket.Bytes, 14 + j);
+                float fwordValue = BitConverter.ToSingle(newPacket.Bytes, 14 + j);
+
+                if ((fwordchanged == false) && (fwordValues[i] != fwordValue))
+                {
+                    fwordchanged = true;
+                }
+
+                fwordValues[i] = fwordValue;
                 j = j + 4;
             }
         }
