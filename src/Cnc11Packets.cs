@@ -238,7 +238,7 @@ namespace Cnc11
 
         public static void SetMemBit(int memBit)
         {
-            if( ( memBit > 0 ) && ( memBit < 1312 ) )
+            if( ( memBit > 0 ) && ( memBit <= 1024 ) )
             {
                 if( getMemStatus ( memBit ) == false )
                 {

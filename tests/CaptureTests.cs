@@ -117,6 +117,9 @@ namespace Cnc11.Tests
             Cnc11Packets.RstOutput(3);
             Assert.False(Cnc11Packets.getOutputStatus(3));
 
+            // A mem number past the 1024 mems sends nothing and shows no box.
+            Assert.Null(closingBox(() => Cnc11Packets.SetMemBit(1100)));
+
             // An output the status never shows times out.
             Assert.Equal("", closingBox(() => Cnc11Packets.SetOutput(2000)));
         }
