@@ -84,7 +84,7 @@ namespace Cnc11.Tests
         [InlineData(6, 4, 44, "fwordchanged")]
         public void WordPacketReadsItsValuesAndSetsTheChangedFlag(byte table, int size, int count, string flag)
         {
-            Func<int, double> value = table == 4 ? n => (double)Cnc11Packets.getWordValue(n)
+            Func<int, double> value = table == 4 ? n => Cnc11Packets.getWordValue(n)
                 : table == 5 ? (Func<int, double>)(n => Cnc11Packets.getDWordValue(n)) : n => Cnc11Packets.getFWordValue(n);
             Func<int, double> expected = n => (n % 2 == 0 ? -n : n) * (table == 5 ? 1e10 : 1000);
             var changed = typeof(Cnc11Packets).GetField(flag);
